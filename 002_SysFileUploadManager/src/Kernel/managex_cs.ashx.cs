@@ -9,7 +9,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml.Linq;
 using TM.Controller;
-using TM.Controller.DataAccessLayer;
 using Sys.FileUploadManager.DataAccessLayer;
 using Sys.FileUploadManager.DataAccessLayer.TableModel;
 

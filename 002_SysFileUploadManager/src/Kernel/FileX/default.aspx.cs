@@ -8,7 +8,6 @@ using System.Web.UI.HtmlControls;
 using System.Data;
 using System.IO;
 using TM.Controller;
-using TM.Controller.DataAccessLayer;
 using Sys.FileUploadManager.DataAccessLayer;
 using Sys.FileUploadManager.DataAccessLayer.TableModel;
 
