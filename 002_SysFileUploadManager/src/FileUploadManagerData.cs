@@ -144,7 +144,7 @@ namespace Sys.FileUploadManager
                 this.FromIP = tmpColVal;
 
                 tmpColVal = CtrlDataRow.GetVal(ref dr, Columns.fimSecureFlag);
-                if (tmpColVal == "true")
+                if (tmpColVal == "1")
                 {
                     this.EnableSecure = true;
                 }

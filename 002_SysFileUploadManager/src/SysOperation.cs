@@ -142,8 +142,8 @@ namespace Sys.FileUploadManager
                             {
                                 foreach (DataRow dr in dt.Rows)
                                 {
-                                    DataTable tmpDt = SysTable.fileDetailTemp.GetDataRow(dr[SysModule.fileDetailTemp.fimPK.ToString()].ToString(),
-                                        dr[SysModule.fileDetailTemp.fidDNo.ToString()].ToString(), ref trx);
+                                    DataTable tmpDt = SysTable.fileDetailTemp.GetDataRow(dr[SysModule.fileDetailTemp.fimPK.ToString(), DataRowVersion.Original].ToString(),
+                                        dr[SysModule.fileDetailTemp.fidDNo.ToString(), DataRowVersion.Original].ToString(), ref trx);
                                     if (tmpDt.Rows.Count > 0)
                                     {
                                         DataRow newr = tmpDt.Rows[0];

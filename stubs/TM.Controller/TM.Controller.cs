@@ -185,7 +185,7 @@ namespace TM.Controller
 
         public static string GetVal(this DataRow row, Enum column)
         {
-            return Convert.ToString(row[column.ToString()], CultureInfo.InvariantCulture);
+            return row[column.ToString()].ToString();
         }
 
         public static void SetVal(this DataRow row, Enum column, object value)

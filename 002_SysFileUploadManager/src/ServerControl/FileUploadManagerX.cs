@@ -37,7 +37,7 @@ namespace Sys.FileUploadManager.ServerControl {
 
 		public override void Save() {
 			SqlTransaction trans = null;
-			_Save(null,ref trans);
+			_Save(new FileUploadManagerData(),ref trans);
 		}
 		public override void Save(FileUploadManagerData obj) {
 			SqlTransaction trans = null;

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="Sys.FileUploadManager.Kernel.ScriptX._default" %>
+<html><body><form id="form1" runat="server"></form></body></html>
