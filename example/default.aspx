@@ -87,7 +87,7 @@
     protected void RemoveAllXTransaction_Click(object sender, EventArgs e) { InTransaction(delegate(ref SqlTransaction t) { ManagerX.RemoveAll(ref t); }); }
 </script>
 <html>
-<head runat="server"><title>File upload module example</title></head>
+<head runat="server"><meta charset="utf-8" /><title>File upload module example</title></head>
 <body>
 <form id="form1" runat="server">
     <p>Message: <asp:Label ID="Message" runat="server" /></p>
