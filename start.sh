@@ -52,7 +52,7 @@ dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll "$SQL_PORT" "$SITE/fums
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$WWW" /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=False > "$SITE/fastcgi.log" 2>&1 &
 nginx -c "$SITE/nginx.conf" -g 'daemon off;' &
 for i in $(seq 1 120); do
-    curl -s -o /dev/null "http://127.0.0.1:$PORT/FUMS/Kernel/upload.ashx" && break
+    [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$PORT/FUMS/Kernel/upload.ashx")" = 200 ] && break
     sleep 1
 done
 echo "Site: http://127.0.0.1:$PORT/"
