@@ -21,7 +21,7 @@ static class Program
         {
             db.Open();
             using var cmd = db.CreateCommand();
-            cmd.CommandText = (isNew ? File.ReadAllText(args[2]) : "") + ";PRAGMA journal_mode=WAL;";
+            cmd.CommandText = (isNew ? File.ReadAllText(args[2]) + ";" : "") + "PRAGMA journal_mode=WAL;";
             cmd.ExecuteNonQuery();
         }
         var listener = new TcpListener(IPAddress.Loopback, port);
@@ -69,7 +69,6 @@ class Session
             {
                 var (type, status, payload) = ReadMessage();
                 if (payload == null) break;
-                if (Environment.GetEnvironmentVariable("TDS_TRACE") != null) Console.Error.WriteLine($"msg {type:X2} {status:X2} {payload.Length}");
                 if ((status & 0x08) != 0)
                 {
                     // The pool hands the connection on: what the last user left open is rolled back.
@@ -134,7 +133,6 @@ class Session
         byte[] data = _out.ToArray();
         if (data.Length == 0) return;
         _out.SetLength(0);
-        if (Environment.GetEnvironmentVariable("TDS_TRACE") != null) Console.Error.WriteLine("out " + Convert.ToHexString(data));
         int offset = 0;
         byte id = 1;
         do
