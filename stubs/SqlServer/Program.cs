@@ -118,14 +118,7 @@ class Session
 
     bool ReadExactly(byte[] buffer)
     {
-        int read = 0;
-        while (read < buffer.Length)
-        {
-            int n = _stream.Read(buffer, read, buffer.Length - read);
-            if (n == 0) return false;
-            read += n;
-        }
-        return true;
+        return _stream.ReadAtLeast(buffer, buffer.Length, false) == buffer.Length;
     }
 
     void Send()
@@ -266,6 +259,11 @@ class Session
         _transaction = 0;
         if (!_writeLocked) return;
         _writeLocked = false;
+        Run(statement);
+    }
+
+    void Run(string statement)
+    {
         using var cmd = _db.CreateCommand();
         cmd.CommandText = statement;
         cmd.ExecuteNonQuery();
@@ -382,9 +380,7 @@ class Session
             {
                 // SQL Server locks rows where SQLite locks the file: the lock is taken at the
                 // transaction's first write, so its reads before that run as statements of their own.
-                using var begin = _db.CreateCommand();
-                begin.CommandText = "BEGIN IMMEDIATE";
-                begin.ExecuteNonQuery();
+                Run("BEGIN IMMEDIATE");
                 _writeLocked = true;
             }
             using var cmd = _db.CreateCommand();
