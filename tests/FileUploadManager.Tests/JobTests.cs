@@ -218,6 +218,10 @@ public class JobTests
         await _site.Upload(page.KeyX, "a.txt", "a");
         Assert.Equal("OK", (await _site.Click(page, "SaveX")).Text("Message"));
         Assert.Equal(new[] { "R:a.txt" }, await _site.List("managex_cs.ashx", page.KeyX));
+        // A save without the caller's transaction gives its own connection back.
+        int connections = _site.SqlConnections();
+        for (int i = 0; i < 5; i++) Assert.Equal("OK", (await _site.Click(page, "SaveX")).Text("Message"));
+        Assert.True(_site.SqlConnections() <= connections);
         Assert.Equal("OK", (await _site.Click(page, "SaveXDataTransaction", ("Descript", "in a transaction"))).Text("Message"));
         Assert.Equal("in a transaction", _site.Sql("SELECT fimDescript FROM fileMain WHERE fimPK=@k", ("@k", page.KeyX))[0][0]);
         Assert.Equal("OK", (await _site.Click(page, "SaveXData", ("Descript", "on its own"))).Text("Message"));

@@ -14,6 +14,7 @@ public class SiteCollection : ICollectionFixture<Site> { }
 public sealed class Site : IDisposable
 {
     public const string Port = "18089";
+    public const int SqlPort = 14339;
     public readonly string Root = Path.Combine(Path.GetTempPath(), "fums-test-" + Guid.NewGuid().ToString("N"));
     public readonly HttpClient Http;
     readonly Process _process;
@@ -24,7 +25,7 @@ public sealed class Site : IDisposable
         while (!File.Exists(Path.Combine(repo, "start.sh"))) repo = Path.GetDirectoryName(repo);
         var start = new ProcessStartInfo("bash", new[] { "start.sh", Port }) { WorkingDirectory = repo, RedirectStandardOutput = true };
         start.Environment["SITE"] = Root;
-        start.Environment["SQL_PORT"] = "14339";
+        start.Environment["SQL_PORT"] = SqlPort.ToString();
         start.Environment["FCGI_PORT"] = "19009";
         _process = Process.Start(start);
         string line;
@@ -39,6 +40,10 @@ public sealed class Site : IDisposable
     }
 
     public string Www(string path) => Path.Combine(Root, "www", path);
+
+    /// <summary>The site's open connections to the SQL Server stand-in.</summary>
+    public int SqlConnections() => File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        .Count(f => f[3] == "01" && f[2].EndsWith(":" + SqlPort.ToString("X4")));
 
     public List<object[]> Sql(string sql, params (string, object)[] parameters)
     {

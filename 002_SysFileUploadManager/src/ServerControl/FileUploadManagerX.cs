@@ -54,6 +54,7 @@ namespace Sys.FileUploadManager.ServerControl {
 
 		private void _Save(FileUploadManagerData obj
 						, ref SqlTransaction transaction) {
+			VerifySecurityInfo(obj);
 			bool inTransaction = false;
 			SqlConnection cn = null;
 			SqlTransaction trans = transaction;
@@ -65,7 +66,6 @@ namespace Sys.FileUploadManager.ServerControl {
 				cn.Open();
 				trans = cn.BeginTransaction();
 			}
-			VerifySecurityInfo(obj);
 			string key = this.Key;
 			HttpContext context = CtrlPage.Current;
 			string root = context.Server.MapPath(SysModule.TempFileRoot);
@@ -111,9 +111,9 @@ namespace Sys.FileUploadManager.ServerControl {
 			move.SQL = "INSERT INTO fileDetailTrash SELECT * FROM fileDetailTrashX WHERE fimPK = @fimPK";
 			try {
 				if (isInsert) {
-					SysTable.fileMain.Insert(ref row);
+					SysTable.fileMain.Insert(ref row, ref trans);
 				} else {
-					SysTable.fileMain.Update(ref row);
+					SysTable.fileMain.Update(ref row, ref trans);
 				}
 				foreach (DataRow uploadedFile in uploadedFiles.Rows) {
 					DataRow reader = uploadedFile;
@@ -158,6 +158,10 @@ namespace Sys.FileUploadManager.ServerControl {
 				}
 			} catch {
 				throw;
+			} finally {
+				if (!inTransaction) {
+					cn.Dispose();
+				}
 			}
 		}
 
