@@ -73,16 +73,18 @@ namespace Sys.FileUploadManager.Kernel {
 				CtrlDataRow.SetVal(ref row, Columns.fidCreateDTime, DateTime.Now);
 			fileDetailTemp.Rows.Add(row);
 
+			string fullPath = savePath.Substring(savePath.Length - 1, 1) == @"\" ? savePath + DNo : savePath + @"\" + DNo;
 			try{
-                file.SaveAs(savePath.Substring(savePath.Length - 1, 1) == @"\" ? savePath + DNo : savePath + @"\" + DNo);	//存到指定路徑
+                file.SaveAs(fullPath);	//存到指定路徑
 			}catch{
 				throw;
             }
 			try{
                 SysOperation.InsertTemp(fileDetailTemp);
 			    return DNo;
-			}catch(Exception ex){
-				return ex.Message;
+			}catch{
+				System.IO.File.Delete(fullPath);
+				throw;
 			}
 		}
 		#endregion

@@ -534,6 +534,7 @@ namespace Sys.FileUploadManager.ServerControl
                 if (this.Page.Header.FindControl("s5") == null)
                 {
                     HtmlGenericControl s5 = new HtmlGenericControl("link");
+                    s5.ID = "s5";
                     s5.Attributes.Add("rel", "stylesheet");
                     s5.Attributes.Add("type", "text/css");
                     s5.Attributes.Add("href", root + "style.css");

@@ -55,6 +55,11 @@ namespace Sys.FileUploadManager.Kernel.File
                     SQL.SQL = "," + SysModule.fileDetail.fidContentType.ToString();
                     SQL.SQL = "FROM fileDetailTrash";
                 }
+                else
+                {
+                    Response.Write("找不到指定的檔案...");
+                    Response.End();
+                }
 
                 SQL.SQL = "WHERE fidDNo=@fidDNo";
                 DataTable dt = null;

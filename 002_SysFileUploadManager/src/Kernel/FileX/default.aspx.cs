@@ -55,6 +55,11 @@ namespace Sys.FileUploadManager.Kernel.FileX
                     script.SQL = ",fidContentType";
                     script.SQL = "FROM fileDetailTrashX";
                 }
+                else
+                {
+                    Response.Write("找不到指定的檔案...");
+                    Response.End();
+                }
                 script.SQL = "WHERE fidDNo=@fidDNo";
 
                 DataTable dt = null;
