@@ -14,10 +14,10 @@ dotnet build FileUploadManager.slnx -c Release -nologo -v q
 rm -rf "$SITE"
 mkdir -p "$WWW/bin" "$WWW/FUMS/Kernel" "$WWW/FUMS/Temp" "$WWW/FUMS/Uploads" "$SITE/nginx"
 cp -r example/. "$WWW/"
-(cd 002_SysFileUploadManager/src/Kernel && find . -type f ! -name '*.cs' -exec cp --parents {} "$WWW/FUMS/Kernel/" \;)
+(cd Sys.FileUploadManager/Kernel && find . -type f ! -name '*.cs' -exec cp --parents {} "$WWW/FUMS/Kernel/" \;)
 # The code names the Kernel's folders in lower case too (script/, scriptx/, file/, filex/).
 for d in "$WWW"/FUMS/Kernel/*/; do d=$(basename "$d"); [ "$d" = "${d,,}" ] || ln -s "$d" "$WWW/FUMS/Kernel/${d,,}"; done
-cp 002_SysFileUploadManager/bin/Release/net48/{Sys.FileUploadManager,Sys.FileUploadManager.DataAccessLayer,TM.Controller}.dll "$WWW/bin/"
+cp Sys.FileUploadManager/bin/Release/net48/{Sys.FileUploadManager,Sys.FileUploadManager.DataAccessLayer,TM.Controller}.dll "$WWW/bin/"
 sed -i "s/127.0.0.1,14330/127.0.0.1,$SQL_PORT/" "$WWW/web.config"
 cat > "$SITE/nginx.conf" <<CONF
 worker_processes 1;
@@ -49,7 +49,7 @@ http {
 CONF
 
 trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
-dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll "$SQL_PORT" "$SITE/fums.db" 001_SysFileUploadManagerDataAccessLa/schema.sql &
+dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll "$SQL_PORT" "$SITE/fums.db" Sys.FileUploadManager.DataAccessLayer/schema.sql &
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$WWW" /socket=tcp:127.0.0.1:$FCGI_PORT /printlog=False > "$SITE/fastcgi.log" 2>&1 &
 nginx -c "$SITE/nginx.conf" -g 'daemon off;' &
 for i in $(seq 1 120); do
