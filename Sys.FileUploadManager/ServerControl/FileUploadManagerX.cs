@@ -68,7 +68,6 @@ namespace Sys.FileUploadManager.ServerControl {
 			}
 			string key = this.Key;
 			HttpContext context = CtrlPage.Current;
-			string root = context.Server.MapPath(SysModule.TempFileRoot);
 			string uploadRoot = context.Server.MapPath(SysModule.UploadRoot + key + "/");
 
 			DirectoryInfo uploadDir = new DirectoryInfo(uploadRoot);
@@ -116,7 +115,7 @@ namespace Sys.FileUploadManager.ServerControl {
 					SysTable.fileMain.Update(ref row, ref trans);
 				}
 				foreach (DataRow uploadedFile in uploadedFiles.Rows) {
-					DataRow reader = uploadedFile;
+					DataRow tempRow = uploadedFile;
 
 					FileInfo file = new FileInfo(Page.Server.MapPath(SysModule.TempFileRoot + uploadedFile["fidDNo"].ToString()));
 					if (file.Exists) {
@@ -125,29 +124,29 @@ namespace Sys.FileUploadManager.ServerControl {
 							file.MoveTo(fileNewLocation);
 
 							DataRow detail = fileDetail.NewRow();
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fimPK, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fimPK));
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidDNo, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidDNo));
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidLength, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidLength));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fimPK, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fimPK));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidDNo, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidDNo));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidLength, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidLength));
 							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidViewCount, 0);
 							try {
-								DateTime tmp = DateTime.Parse(CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidCreateDTime));
+								DateTime tmp = DateTime.Parse(CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidCreateDTime));
 								CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidCreateDTime, tmp);
 							} catch {}
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidExtension, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidExtension));
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidContentType, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidContentType));
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidName, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidName));
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidDescript, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidDescript));
-							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidMemo, CtrlDataRow.GetVal(ref reader, SysModule.fileDetailTemp.fidMemo));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidExtension, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidExtension));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidContentType, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidContentType));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidName, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidName));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidDescript, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidDescript));
+							CtrlDataRow.SetVal(ref detail, SysModule.fileDetail.fidMemo, CtrlDataRow.GetVal(ref tempRow, SysModule.fileDetailTemp.fidMemo));
 							fileDetail.Rows.Add(detail);
 						}
 					}
 				}
-				foreach (DataRow reader in uploadedFiles.Rows) {
-					DataRow del = reader;
+				foreach (DataRow uploadedFile in uploadedFiles.Rows) {
+					DataRow del = uploadedFile;
 					SysTable.fileDetailTemp.Delete(ref del, ref trans);
 				}
-				foreach (DataRow reader in fileDetail.Rows) {
-					DataRow insert = reader;
+				foreach (DataRow detail in fileDetail.Rows) {
+					DataRow insert = detail;
 					SysTable.fileDetailX.Insert(ref insert, ref trans);
 				}
 
@@ -169,7 +168,6 @@ namespace Sys.FileUploadManager.ServerControl {
 			if (Key.Length != 32) {
 				throw new Exception("執行移除所有上傳的檔案時發生錯誤，Key 長度不正確。");
 			}
-			SqlConnection cn = transaction.Connection;
 			SqlTransaction trans = transaction;
 
 			string tempPath = Page.Server.MapPath(SysModule.TempFileRoot);
@@ -182,11 +180,11 @@ namespace Sys.FileUploadManager.ServerControl {
 					SysTable.fileMain.Delete(ref dr, ref trans);
 				}
 
-				DataTable t = SysTable.fileDetailTemp.GetDataTable(this.Key, ref trans);
-				foreach (DataRow reader in t.Rows) {
-					DataRow dr = reader;
+				DataTable tempDT = SysTable.fileDetailTemp.GetDataTable(this.Key, ref trans);
+				foreach (DataRow row in tempDT.Rows) {
+					DataRow dr = row;
 
-					FileInfo fi = new FileInfo(tempPath + reader["fidDNo"].ToString());
+					FileInfo fi = new FileInfo(tempPath + row["fidDNo"].ToString());
 					if (fi.Exists) {
 						try {
 							fi.Delete();
@@ -196,11 +194,11 @@ namespace Sys.FileUploadManager.ServerControl {
 					SysTable.fileDetailTemp.Delete(ref dr, ref trans);
 				}
 
-				DataTable t1 = SysTable.fileDetail.GetDataTable(this.Key, ref trans);
-				foreach (DataRow reader in t1.Rows) {
-					DataRow dr = reader;
+				DataTable detailDT = SysTable.fileDetail.GetDataTable(this.Key, ref trans);
+				foreach (DataRow row in detailDT.Rows) {
+					DataRow dr = row;
 
-					FileInfo fi = new FileInfo(finalPath + reader["fidDNo"].ToString());
+					FileInfo fi = new FileInfo(finalPath + row["fidDNo"].ToString());
 					if (fi.Exists) {
 						try {
 							fi.Delete();
@@ -209,11 +207,11 @@ namespace Sys.FileUploadManager.ServerControl {
 
 					SysTable.fileDetail.Delete(ref dr, ref trans);
 				}
-				DataTable t2 = SysTable.fileDetailX.GetDataTable(this.Key, ref trans);
-				foreach (DataRow reader in t2.Rows) {
-					DataRow dr = reader;
+				DataTable detailXDT = SysTable.fileDetailX.GetDataTable(this.Key, ref trans);
+				foreach (DataRow row in detailXDT.Rows) {
+					DataRow dr = row;
 
-					FileInfo fi = new FileInfo(finalPath + reader["fidDNo"].ToString());
+					FileInfo fi = new FileInfo(finalPath + row["fidDNo"].ToString());
 					if (fi.Exists) {
 						try {
 							fi.Delete();
@@ -222,11 +220,11 @@ namespace Sys.FileUploadManager.ServerControl {
 
 					SysTable.fileDetailX.Delete(ref dr, ref trans);
 				}
-				DataTable t3 = SysTable.fileDetailTrash.GetDataTable(this.Key, ref trans);
-				foreach (DataRow reader in t3.Rows) {
-					DataRow dr = reader;
+				DataTable trashDT = SysTable.fileDetailTrash.GetDataTable(this.Key, ref trans);
+				foreach (DataRow row in trashDT.Rows) {
+					DataRow dr = row;
 
-					FileInfo fi = new FileInfo(finalPath + reader["fidDNo"].ToString());
+					FileInfo fi = new FileInfo(finalPath + row["fidDNo"].ToString());
 					if (fi.Exists) {
 						try {
 							fi.Delete();
@@ -235,11 +233,11 @@ namespace Sys.FileUploadManager.ServerControl {
 
 					SysTable.fileDetailTrash.Delete(ref dr, ref trans);
 				}
-				DataTable t4 = SysTable.fileDetailTrashX.GetDataTable(this.Key, ref trans);
-				foreach (DataRow reader in t4.Rows) {
-					DataRow dr = reader;
+				DataTable trashXDT = SysTable.fileDetailTrashX.GetDataTable(this.Key, ref trans);
+				foreach (DataRow row in trashXDT.Rows) {
+					DataRow dr = row;
 
-					FileInfo fi = new FileInfo(finalPath + reader["fidDNo"].ToString());
+					FileInfo fi = new FileInfo(finalPath + row["fidDNo"].ToString());
 					if (fi.Exists) {
 						try {
 							fi.Delete();
@@ -249,10 +247,10 @@ namespace Sys.FileUploadManager.ServerControl {
 					SysTable.fileDetailTrashX.Delete(ref dr, ref trans);
 				}
 
-				DirectoryInfo dix = new DirectoryInfo(finalPath);
-				if(dix.Exists){
+				DirectoryInfo dir = new DirectoryInfo(finalPath);
+				if(dir.Exists){
 					try{
-						FileInfo[] list = dix.GetFiles();
+						FileInfo[] list = dir.GetFiles();
 						if(list.Length > 0){
 							foreach(FileInfo file in list){
 								file.Delete();
