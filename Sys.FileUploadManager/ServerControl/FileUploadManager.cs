@@ -7,7 +7,6 @@ using System.Web;
 using System.IO;
 using TM.Controller;
 using Sys.FileUploadManager.DataAccessLayer.TableModel;
-using System.Collections.Generic;
 
 namespace Sys.FileUploadManager.ServerControl
 {
@@ -314,7 +313,6 @@ namespace Sys.FileUploadManager.ServerControl
             try
             {
                 cn.Open();
-                var conn = cn;
                 var tran= cn.BeginTransaction();
                 try
                 {
@@ -356,7 +354,7 @@ namespace Sys.FileUploadManager.ServerControl
             {
                 if (cn != null)
                 {
-                    ((IDisposable)cn).Dispose();
+                    cn.Dispose();
                 }
             }
         }
@@ -376,7 +374,6 @@ namespace Sys.FileUploadManager.ServerControl
             try
             {
                 cn.Open();
-                var conn = cn;
                 var tran = cn.BeginTransaction();
                 try
                 {
@@ -486,7 +483,7 @@ namespace Sys.FileUploadManager.ServerControl
             {
                 if (cn != null)
                 {
-                    ((IDisposable)cn).Dispose();
+                    cn.Dispose();
                 }
             }
         }
@@ -552,9 +549,9 @@ namespace Sys.FileUploadManager.ServerControl
 
             // ClientID stands in for every ##ID## placeholder in the markup below, so the element
             // IDs match what the query string passes as "id".
-            string ID = this.ClientID;
+            string clientID = this.ClientID;
             TM.Controller.WebParam WebParams = new WebParam();
-            WebParams.Add("id", ID);
+            WebParams.Add("id", clientID);
             if (this.Filter.Length > 0)
             {
                 WebParams.Add("flt", Filter);
@@ -672,7 +669,7 @@ namespace Sys.FileUploadManager.ServerControl
             }
             html.Add("</div>");
 
-            writer.Write(html.ToStringOf().Replace("##ID##", ID));
+            writer.Write(html.ToStringOf().Replace("##ID##", clientID));
         }
         public override void Dispose()
         {
@@ -691,10 +688,9 @@ namespace Sys.FileUploadManager.ServerControl
                 return;
             }
             // The current HttpContext is used here instead of Page, since this runs from Dispose.
-            HttpContext page = TM.Controller.CtrlPage.Current;
+            HttpContext context = TM.Controller.CtrlPage.Current;
 
-            string s_temppath = page.Server.MapPath(SysModule.TempFileRoot);//檔案存放目錄
-            string file_path = page.Server.MapPath(SysModule.UploadRoot + Key + "/");//檔案存放目錄
+            string file_path = context.Server.MapPath(SysModule.UploadRoot + Key + "/");//檔案存放目錄
             DirectoryInfo dir = new DirectoryInfo(file_path);
             // Creating a missing folder lets GetFiles below run without error.
             if (!dir.Exists)
@@ -703,14 +699,9 @@ namespace Sys.FileUploadManager.ServerControl
             }
 
             var fis = dir.GetFiles();
-            var sfiList = new SortedList<string, FileInfo>();
-            foreach (var fi in fis)
-            {
-                sfiList.Add(fi.Name, fi);
-            }
 
             DataTable odt = SysTable.fileDetail.GetDataTable(Key);
-            DataTable odtx = SysTable.fileDetailTrash.GetDataTable(Key);
+            DataTable odtTrash = SysTable.fileDetailTrash.GetDataTable(Key);
 
             foreach (var fi in fis)
             {
@@ -723,14 +714,14 @@ namespace Sys.FileUploadManager.ServerControl
                 {
                     continue;
                 }
-                if (odtx.Select(string.Format("fidDNo='{0}'", fname)).Length > 0)
+                if (odtTrash.Select(string.Format("fidDNo='{0}'", fname)).Length > 0)
                 {
                     continue;
                 }
                 CtrlFile.Remove(fi.FullName);
             }
             odt.Dispose();//釋放
-            odtx.Dispose();//釋放
+            odtTrash.Dispose();//釋放
         }
     }
 }

@@ -79,7 +79,7 @@ namespace Sys.FileUploadManager.ServerControl {
 						DataTable fileMain = SysTable.fileMain.GetDataRow(this.Key, ref trans);
 						if (fileMain.Rows.Count > 0) {
 							DataRow row = fileMain.Rows[0];
-							bool enableSecure = (row["fimSecureFlag"].ToString() == "1" ? true : false);
+							bool enableSecure = row["fimSecureFlag"].ToString() == "1";
 							if (enableSecure) {
 								string secureID = row["fimSecureID"].ToString();
 								string securePWD = row["fimSecurePWD"].ToString();
@@ -132,11 +132,11 @@ namespace Sys.FileUploadManager.ServerControl {
 			string cssClass = (this.CssClass.Length == 0 ? string.Empty : " class='" + this.CssClass + "'");
 			outp.Add("<div id='##ID##'" + cssClass + ">");
 				outp.Add("\t<div id='##ID##_uploaded' class='uploaded'>");
-				foreach (DataRow reader in dt.Rows) {
-					string status = reader["Status"].ToString();
-					string dNo = reader["fidDNo"].ToString();
-					string fileName = reader["fidName"].ToString() + reader["fidExtension"].ToString();
-					int length = (int)reader["fidLength"];
+				foreach (DataRow dr in dt.Rows) {
+					string status = dr["Status"].ToString();
+					string dNo = dr["fidDNo"].ToString();
+					string fileName = dr["fidName"].ToString() + dr["fidExtension"].ToString();
+					int length = (int)dr["fidLength"];
 					string sizeString = GetFileSizeString(length);
 
 					outp.Add("\t\t<div class='uploadedItem'>");
@@ -165,7 +165,7 @@ namespace Sys.FileUploadManager.ServerControl {
 			double len1 = Math.Round((double)len / 1024 * 100) / 100;
 			string unit = "KB";
 			if (len1 > 1.00 * 1000) {
-				len1 = Math.Round((double)len1 * 0.001 * 100) / 100;
+				len1 = Math.Round(len1 * 0.001 * 100) / 100;
 				unit = "MB";
 			} 
 			return len1.ToString() + unit;
