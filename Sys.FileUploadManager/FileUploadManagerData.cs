@@ -117,8 +117,7 @@ namespace Sys.FileUploadManager
             }
             else
             {
-                SqlTransaction trx = transaction;
-                dt = SysTable.fileMain.GetDataRow(Key, ref trx);
+                dt = SysTable.fileMain.GetDataRow(Key, ref transaction);
             }
 
             if (dt.Rows.Count > 0)
@@ -199,8 +198,7 @@ namespace Sys.FileUploadManager
 
         public FileUploadManagerData(string Key, ref SqlTransaction transaction)
         {
-            SqlTransaction trx = transaction;
-            _SetData(Key, ref trx);
+            _SetData(Key, ref transaction);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Sys.FileUploadManager.Kernel
 
             string filepath = string.Empty;
 
-            bool recycle = ((context.Request["recycle"] == "1") ? true : false);//移除後存入垃圾桶
+            bool recycle = context.Request["recycle"] == "1";//移除後存入垃圾桶
 
             string uploadRoot = context.Server.MapPath(SysModule.UploadRoot);
             string tmpRoot = context.Server.MapPath(SysModule.UploadRoot + pk + "/");
@@ -232,7 +232,6 @@ namespace Sys.FileUploadManager.Kernel
             using (SqlConnection conn = CtrlDB.DefaultSqlConnection)
             {
                 conn.Open();
-                SqlConnection cnn = conn;
                 SqlTransaction transaction = conn.BeginTransaction();
 
                 try

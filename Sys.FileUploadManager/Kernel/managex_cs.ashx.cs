@@ -48,11 +48,11 @@ namespace Sys.FileUploadManager.Kernel
             string name = context.Request["name"];//檔案功能代號
             string src = context.Request["s"] + string.Empty;  //資料表來源，若為T 為觸發暫存表，若為R為觸發主要表格
             string delFile = string.Empty;
-            bool pass = context.Request["recycle"] == "1";
+            bool recycle = context.Request["recycle"] == "1";
             if (src == "R")
             {
 
-                if (pass == false)
+                if (recycle == false)
                 {
                     DataTable dt = SysTable.fileDetailX.GetDataRow(PK, name);
                     if (dt.Rows.Count > 0)
@@ -200,7 +200,6 @@ namespace Sys.FileUploadManager.Kernel
             using (System.Data.SqlClient.SqlConnection con = CtrlDB.DefaultSqlConnection)
             {
                 con.Open();
-                System.Data.SqlClient.SqlConnection mySqlConnection = con;//--Transaction 使用連線
                 System.Data.SqlClient.SqlTransaction mySqlTransaction = con.BeginTransaction();//--交易變數
                 try
                 {

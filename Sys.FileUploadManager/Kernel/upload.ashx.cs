@@ -57,7 +57,7 @@ namespace Sys.FileUploadManager.Kernel {
 			FileInfo tf = new FileInfo(file.FileName);
 
             string Extension = tf.Extension;
-            string fileName = file.FileName.Substring(0, file.FileName.Length - new FileInfo(file.FileName).Extension.Length);
+            string fileName = file.FileName.Substring(0, file.FileName.Length - Extension.Length);
 
             string DNo = CtrlEncryption.GetMD5Text(PK + fileName + Guid.NewGuid().ToString());
 

@@ -75,8 +75,6 @@ namespace Sys.FileUploadManager.Kernel.File
 
                         if (dt.Rows.Count > 0)
                         {
-                            DataRow dr = dt.Rows[0];
-
                             //檢視數＋1
                             if (FileStatus == "R")
                             {

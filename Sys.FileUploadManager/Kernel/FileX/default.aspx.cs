@@ -73,7 +73,6 @@ namespace Sys.FileUploadManager.Kernel.FileX
                         dt = CtrlDB.ExecQuery(script, new DBParam("@fidDNo", fidDNo), ref mySqlConnection, ref mySqlTransaction);
                         if (dt.Rows.Count > 0)
                         {
-                            DataRow dr = dt.Rows[0];
                             if (src == "R")
                             {
                                 CtrlDB.ExecNonQuery("UPDATE fileDetail SET fidViewCount = ISNULL(fidViewCount,0)+1 WHERE fidDNo=@fidDNo", //--語法

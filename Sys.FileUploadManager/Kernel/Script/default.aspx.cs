@@ -58,7 +58,7 @@ namespace Sys.FileUploadManager.Kernel.Script
                 enableTrashRecycle = "true";
             }
 
-            Response.Write(CtrlTextFile.ReadToEnd(Server.MapPath(SysModule.ProgramPathRoot + "script/template.js"), Encoding.UTF8)
+            Response.Write(CtrlTextFile.ReadToEnd(Server.MapPath(SysModule.ProgramPathRoot + "script/" + TemplateFile), Encoding.UTF8)
                 .Replace("##ID##", controlID)
                 .Replace("##FILTER##", filter)
                 .Replace("##FILTER_DESC##", filter_desc)
